@@ -276,6 +276,7 @@ namespace JSONExporter
                                     }
 
                                     swFace_0 = (Face2)swFace_0.GetNextFace();
+                                    counter += 1;
                                 } // while face
                             } // if sheet
 
