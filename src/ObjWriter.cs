@@ -54,9 +54,15 @@ namespace JSONExporter
             string text = "";
             text += mtlTextBuilder.ToString();
 
-            mtlwriter.Write(text);
-            mtlwriter.Flush();
-            mtlstream.Close();
+            try
+            {
+                mtlwriter.Write(text);
+                mtlwriter.Flush();
+            }
+            finally
+            {
+                mtlstream.Close();
+            }
         }
 
         /// <summary>
@@ -309,7 +315,8 @@ namespace JSONExporter
             }
             catch (Exception ex)
             {
-
+                objstream.Close();
+                throw;
             }
         }
 
@@ -407,7 +414,7 @@ namespace JSONExporter
                 // runs.
                 mtlTextBuilder.Append("newmtl " + materialname + "\n");
                 ObjWriter.rgbMaterials[materialname] = materialname;
-                mtlTextBuilder.Append(String.Format("kd {0} {1} {2}\n", red / 255.0, green / 255.0, blue / 255.0));
+                mtlTextBuilder.Append(String.Format(CultureInfo.InvariantCulture, "Kd {0} {1} {2}\n", red / 255.0, green / 255.0, blue / 255.0));
                 textbuilder.Append(String.Format("usemtl {0}\n", materialname));
             }
         }

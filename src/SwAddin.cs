@@ -33,9 +33,15 @@ namespace JSONExporter
 
             ObjWriter.reset();
             ObjWriter.beginCreatingMaterials(folder, Path.GetFileNameWithoutExtension(swAssy.GetPathName()) + ".mtl");
-            foreach (Component2 swComp in (object[])swAssy.GetComponents(true))
-                ObjWriter.Convert(swComp, Path.Combine(folder, swComp.Name2 + ".obj"));
-            ObjWriter.finishMaterials();
+            try
+            {
+                foreach (Component2 swComp in (object[])swAssy.GetComponents(true))
+                    ObjWriter.Convert(swComp, Path.Combine(folder, swComp.Name2 + ".obj"));
+            }
+            finally
+            {
+                ObjWriter.finishMaterials();
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using JSONExporter;
@@ -90,13 +91,20 @@ f 3/3/6 2/2/5 1/1/4
         double[] red = { 1, 0, 0 }, green = { 0, 1, 0 }, blue = { 0, 0, 1 }, yellow = { 1, 1, 0 };
         var doc = new ModelDoc2("Part.SLDPRT") { MaterialPropertyValues = new[] { 0.5, 0.5, 0.5 } };
         var feature = new Feature { MaterialPropertyValues = green };
-        Export(new Component2("A", doc, new Body2(swBodyType_e.swSolidBody, Vertices(3),
-                   new Face2(0, 1, 2) { MaterialPropertyValues = red, Feature = feature },
-                   new Face2(0, 1, 2) { Feature = feature },
-                   new Face2(0, 1, 2) { Feature = new Feature() }) { MaterialPropertyValues = blue }) { MaterialPropertyValues = yellow },
-               new Component2("B", doc, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2))) { MaterialPropertyValues = yellow },
-               new Component2("C", doc, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2))),
-               new Component2("D", null, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2), new Face2(0, 1, 2) { MaterialPropertyValues = red })));
+        // A culture with a decimal comma must not reach the MTL numbers.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Export(new Component2("A", doc, new Body2(swBodyType_e.swSolidBody, Vertices(3),
+                       new Face2(0, 1, 2) { MaterialPropertyValues = red, Feature = feature },
+                       new Face2(0, 1, 2) { Feature = feature },
+                       new Face2(0, 1, 2) { Feature = new Feature() }) { MaterialPropertyValues = blue }) { MaterialPropertyValues = yellow },
+                   new Component2("B", doc, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2))) { MaterialPropertyValues = yellow },
+                   new Component2("C", doc, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2))),
+                   new Component2("D", null, Body(swBodyType_e.swSolidBody, 3, new Face2(0, 1, 2), new Face2(0, 1, 2) { MaterialPropertyValues = red })));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.Equal(new[] { "usemtl RGB:255,0,0", "usemtl RGB:0,255,0", "usemtl RGB:0,0,255" }, Lines("A.obj", "usemtl"));
         Assert.Equal(new[] { "usemtl RGB:255,255,0" }, Lines("B.obj", "usemtl"));
@@ -105,17 +113,17 @@ f 3/3/6 2/2/5 1/1/4
         Assert.Equal(@"# MTL File 
 
 newmtl RGB:255,0,0
-kd 1 0 0
+Kd 1 0 0
 newmtl RGB:0,255,0
-kd 0 1 0
+Kd 0 1 0
 newmtl RGB:0,0,255
-kd 0 0 1
+Kd 0 0 1
 newmtl RGB:255,255,0
-kd 1 1 0
+Kd 1 1 0
 newmtl RGB:127,127,127
-kd 0.498039215686275 0.498039215686275 0.498039215686275
+Kd 0.498039215686275 0.498039215686275 0.498039215686275
 newmtl RGB:0,0,0
-kd 0 0 0
+Kd 0 0 0
 ", Read("Assy.mtl"));
     }
 
