@@ -76,9 +76,9 @@ namespace JSONExporter
             StringBuilder textbuilder = new StringBuilder();
 
             Body2 swBody;
-            object[] bodies1 = null;
-            object[] vBodies1; object[] vBodies2;
-            object vBodies;
+            object[] bodies = null;
+            object[] solidBodies; object[] sheetBodies;
+            object bodiesInfo;
             int i;
 
             FileStream objstream;
@@ -86,32 +86,32 @@ namespace JSONExporter
             var text = "";
             var cwd = Path.GetDirectoryName(filename);
 
-            vBodies1 = (object[])swComp.GetBodies3((int)swBodyType_e.swSolidBody, out vBodies);
-            vBodies2 = (object[])swComp.GetBodies3((int)swBodyType_e.swSheetBody, out vBodies);
+            solidBodies = (object[])swComp.GetBodies3((int)swBodyType_e.swSolidBody, out bodiesInfo);
+            sheetBodies = (object[])swComp.GetBodies3((int)swBodyType_e.swSheetBody, out bodiesInfo);
 
             // This cast runs even when both body lists are null.
-            int[] vRetVal = (int[])vBodies;
+            int[] vRetVal = (int[])bodiesInfo;
 
-            if (vBodies1 != null && vBodies2 == null) bodies1 = vBodies1;
-            if (vBodies1 == null && vBodies2 != null) bodies1 = vBodies2;
-            if (vBodies1 != null && vBodies2 != null)
+            if (solidBodies != null && sheetBodies == null) bodies = solidBodies;
+            if (solidBodies == null && sheetBodies != null) bodies = sheetBodies;
+            if (solidBodies != null && sheetBodies != null)
             {
                 // Sheet bodies come before solids in the combined list. Both lists may be null,
-                // which leaves bodies1 null so the file gets no geometry.
-                bodies1 = vBodies2.Concat(vBodies1).ToArray();
+                // which leaves bodies null so the file gets no geometry.
+                bodies = sheetBodies.Concat(solidBodies).ToArray();
             }
 
             objstream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             objwriter = new StreamWriter(objstream);
 
-            if (bodies1 != null)
+            if (bodies != null)
             {
-                int bodies1count = bodies1.Length;
-                int index3 = 0; //number of solids in parent
-                int index4 = 0; //number of sheets in parent
-                int index5 = 0; //number of bodiess in parent
+                int bodyCount = bodies.Length;
+                int solidCount = 0; //number of solids in parent
+                int sheetCount = 0; //number of sheets in parent
+                int exportedCount = 0; //number of exported bodies in parent
 
-                if (bodies1count > 0)
+                if (bodyCount > 0)
                     text += "# Wavefront .OBJ file for tesselated shape: " + swComp.Name2 + "\n\n";
 
                 // The mtllib line is written only after beginCreatingMaterials has set a file
@@ -122,29 +122,29 @@ namespace JSONExporter
                 int verticesOffset = 0;
                 int normalsOffset = 0;
 
-                for (i = 0; i <= bodies1.Length - 1; i++)
+                for (i = 0; i <= bodies.Length - 1; i++)
                 {
-                    swBody = (Body2)bodies1[i];
+                    swBody = (Body2)bodies[i];
                     int bodyType = ((IBody2)swBody).GetType();
 
-                    if (bodyType == (int)swBodyType_e.swSolidBody) index3++;
-                    if (bodyType == (int)swBodyType_e.swSheetBody) index4++;
+                    if (bodyType == (int)swBodyType_e.swSolidBody) solidCount++;
+                    if (bodyType == (int)swBodyType_e.swSheetBody) sheetCount++;
                     
                     if (bodyType == (int)swBodyType_e.swSolidBody || bodyType == (int)swBodyType_e.swSheetBody)
                     {
                         
                         // Bodies whose names start with "COLL." and hidden bodies are skipped.
-                        // index5 counts only exported bodies, so object names stay consecutive.
+                        // Skipped bodies are not counted, so object names stay consecutive.
                         if (!swBody.Name.StartsWith("COLL.") &&  swBody.Visible )
                         {
-                            index5++;
+                            exportedCount++;
                             // Numbers are formatted with this culture so the decimal separator is
                             // a period.
-                            CultureInfo invariantCulture = new CultureInfo("en-BZ");
+                            CultureInfo numberCulture = new CultureInfo("en-BZ");
 
-                            textbuilder.Append("o body_" + index5 + "\n");
+                            textbuilder.Append("o body_" + exportedCount + "\n");
 
-                            Face2 swFace_0 = null;
+                            Face2 swFace = null;
 
                             Tessellation vTess;
                             vTess = swBody.GetTessellation(null);
@@ -158,9 +158,9 @@ namespace JSONExporter
 
                             vTess.Tessellate();
 
-                            int[] arr;
+                            int[] facets;
                             int facetIndx;
-                            int[] arr2; int[] tris; double[] p; double[] norm; double[] uv;
+                            int[] fins; int[] finVertices; double[] p; double[] norm; double[] uv;
 
                             int vertexcount = vTess.GetVertexCount();
 
@@ -169,14 +169,14 @@ namespace JSONExporter
                                 p = vTess.GetVertexPoint(j);
                                 // Positions are multiplied by ScalingParameters.L. Normals and
                                 // texture coordinates are written unscaled.
-                                String pline = "v " + (p[0] * ScalingParameters.L).ToString("f6",invariantCulture) + " " + (p[1] * ScalingParameters.L).ToString("f6",invariantCulture) + " " + (p[2] * ScalingParameters.L).ToString("f6",invariantCulture) + "\n";
+                                String pline = "v " + (p[0] * ScalingParameters.L).ToString("f6",numberCulture) + " " + (p[1] * ScalingParameters.L).ToString("f6",numberCulture) + " " + (p[2] * ScalingParameters.L).ToString("f6",numberCulture) + "\n";
                                 textbuilder.Append(pline);
                             }
 
                             for (int j = 0; j < vertexcount; j++)
                             {
                                 norm = vTess.GetVertexNormal(j);
-                                String pline = "vn " + norm[0].ToString("f3",invariantCulture) + " " + norm[1].ToString("f3",invariantCulture) + " " + norm[2].ToString("f3",invariantCulture) + "\n";
+                                String pline = "vn " + norm[0].ToString("f3",numberCulture) + " " + norm[1].ToString("f3",numberCulture) + " " + norm[2].ToString("f3",numberCulture) + "\n";
                                 textbuilder.Append(pline);
                             }
 
@@ -187,7 +187,7 @@ namespace JSONExporter
                                 for (int j = 0; j < vertexcount; j++)
                                 {
                                     norm = vTess.GetVertexNormal(j);
-                                    String pline = "vn " + (-norm[0]).ToString("f3",invariantCulture) + " " + (-norm[1]).ToString("f3",invariantCulture) + " " + (-norm[2]).ToString("f3",invariantCulture) + "\n";
+                                    String pline = "vn " + (-norm[0]).ToString("f3",numberCulture) + " " + (-norm[1]).ToString("f3",numberCulture) + " " + (-norm[2]).ToString("f3",numberCulture) + "\n";
                                     textbuilder.Append(pline);
                                 }
                             }
@@ -196,92 +196,92 @@ namespace JSONExporter
                             for (int j = 0; j < vertexcount; j++)
                             {
                                 uv = vTess.GetVertexParams(j);
-                                String pline = "vt " + uv[0].ToString("f4",invariantCulture) + " " + uv[1].ToString("f4",invariantCulture) + " 0\n";
+                                String pline = "vt " + uv[0].ToString("f4",numberCulture) + " " + uv[1].ToString("f4",numberCulture) + " 0\n";
                                 textbuilder.Append(pline);
                             }
 
                             int counter = 0;
-                            swFace_0 = (Face2)swBody.GetFirstFace();
-                            while (swFace_0 != null)
+                            swFace = (Face2)swBody.GetFirstFace();
+                            while (swFace != null)
                             {
                                 textbuilder.Append("g FACE_" + counter.ToString() + "\n");
                                 // Each face group gets its own usemtl line, so the colour can
                                 // change per face.
-                                setmaterial(ref swBody,ref swFace_0, ref  swComp , ref textbuilder);
+                                setmaterial(ref swBody,ref swFace, ref  swComp , ref textbuilder);
 
-                                arr = (int[])(vTess.GetFaceFacets(swFace_0));
+                                facets = (int[])(vTess.GetFaceFacets(swFace));
                                 int ub = 0;
                                 // A face with no facets still gets its group and usemtl lines, but
                                 // no f lines.
-                                if (arr != null)
-                                    ub = arr.Length;
+                                if (facets != null)
+                                    ub = facets.Length;
 
                                 for (facetIndx = 0; facetIndx <= ub - 1; facetIndx++)
                                 {
                                     String pline = "f";
-                                    arr2 = (int[])(vTess.GetFacetFins(arr[facetIndx]));
+                                    fins = (int[])(vTess.GetFacetFins(facets[facetIndx]));
 
                                     // A facet has three fins. The first vertex of each fin gives
                                     // the triangle's corners in order.
-                                    for (int j_0 = 0; j_0 <= 2; j_0++)
+                                    for (int j = 0; j <= 2; j++)
                                     {
-                                        tris = (int[])(vTess.GetFinVertices(arr2[j_0]));
+                                        finVertices = (int[])(vTess.GetFinVertices(fins[j]));
                                         // OBJ indices are 1-based. Each vertex has exactly one
                                         // texture coordinate, written in the same order, so the
                                         // vertex and texture indices are equal. The normal index
                                         // uses its own offset because sheet bodies emit extra
                                         // normals.
-                                        pline += " " + (int)(tris[0] + verticesOffset + 1) + "/" + (int)(tris[0] + verticesOffset + 1) + "/" + (int)(tris[0] + normalsOffset + 1);
+                                        pline += " " + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + normalsOffset + 1);
                                     }
 
                                     pline += "\n";
                                     textbuilder.Append(pline);
                                 }
 
-                                swFace_0 = (Face2)swFace_0.GetNextFace();
+                                swFace = (Face2)swFace.GetNextFace();
                                 counter += 1;
                             }
 
                             counter = 0;
                             // The faces are walked a second time only for sheet bodies, to write
                             // their back sides with the same group names and materials.
-                            swFace_0 = (Face2)swBody.GetFirstFace();
+                            swFace = (Face2)swBody.GetFirstFace();
                             if (bodyType == (int)swBodyType_e.swSheetBody)
                             {
-                                while (swFace_0 != null)
+                                while (swFace != null)
                                 {
                                     textbuilder.Append("g FACE_" + counter.ToString() + "\n");
-                                    setmaterial(ref swBody, ref swFace_0, ref swComp, ref textbuilder);
+                                    setmaterial(ref swBody, ref swFace, ref swComp, ref textbuilder);
                                    
-                                    arr = (int[])(vTess.GetFaceFacets(swFace_0));
+                                    facets = (int[])(vTess.GetFaceFacets(swFace));
                                     int ub = 0;
-                                    if (arr != null)
-                                        ub = arr.Length;
+                                    if (facets != null)
+                                        ub = facets.Length;
 
                                     for (facetIndx = 0; facetIndx <= ub - 1; facetIndx++)
                                     {
                                         String pline = "f";
-                                        arr2 = (int[])(vTess.GetFacetFins(arr[facetIndx]));
+                                        fins = (int[])(vTess.GetFacetFins(facets[facetIndx]));
 
                                         // Fins are visited in reverse so the duplicated triangle
                                         // has the opposite winding. Together with the negated
                                         // normals, this makes the surface visible from both sides.
-                                        for (int j_0 = 2; j_0 >= 0; j_0--)
+                                        for (int j = 2; j >= 0; j--)
                                         {
-                                            tris = (int[])(vTess.GetFinVertices(arr2[j_0]));
+                                            finVertices = (int[])(vTess.GetFinVertices(fins[j]));
                                             // Back faces point into the second, negated normal
                                             // block, which starts vertexcount entries after this
                                             // body's first normal. With 10 vertices and
                                             // normalsOffset 0, vertex 3 uses normal 14 instead of
                                             // 4.
-                                            pline += " " + (int)(tris[0] + verticesOffset + 1) + "/" + (int)(tris[0] + verticesOffset + 1) + "/" + (int)(tris[0] + vTess.GetVertexCount() + normalsOffset + 1);
+                                            pline += " " + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + vTess.GetVertexCount() + normalsOffset + 1);
                                         }
 
                                         pline += "\n";
                                         textbuilder.Append(pline);
                                     }
 
-                                    swFace_0 = (Face2)swFace_0.GetNextFace();
+                                    swFace = (Face2)swFace.GetNextFace();
                                     counter += 1;
                                 } // while face
                             } // if sheet
@@ -324,7 +324,7 @@ namespace JSONExporter
         /// The colour comes from the first source that has material values, in this order: face,
         /// feature, body, component, component document. Without any of them it stays 0,0,0.
         /// </summary>
-        private static void setmaterial(ref Body2 swBody, ref Face2 swFace, ref Component2 swModel, ref StringBuilder textbuilder)
+        private static void setmaterial(ref Body2 swBody, ref Face2 swFace, ref Component2 swComp, ref StringBuilder textbuilder)
         {
             // Get material properties
             int red = 0;
@@ -333,7 +333,7 @@ namespace JSONExporter
             
 
            
-            ModelDoc2 swDoc = (ModelDoc2)swModel.GetModelDoc2();
+            ModelDoc2 swDoc = (ModelDoc2)swComp.GetModelDoc2();
 
             Feature swFeat = swFace.GetFeature();
 
@@ -374,9 +374,9 @@ namespace JSONExporter
                     blue = (int)(255 * props[2]);
                 }
             }
-            else if (swModel != null && swModel.MaterialPropertyValues != null)
+            else if (swComp != null && swComp.MaterialPropertyValues != null)
             {
-                props = swModel.MaterialPropertyValues;
+                props = swComp.MaterialPropertyValues;
 
                 if (props != null)
                 {
