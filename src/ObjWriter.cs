@@ -12,7 +12,6 @@ namespace JSONExporter
     class ObjWriter
     {
         static Dictionary<string ,string> rgbMaterials = new Dictionary<string,string>();
-        static string fallbackmaterial = "";
         static string scenemtlfilename = "" ;
        
         /// <summary>
@@ -21,10 +20,8 @@ namespace JSONExporter
         /// </summary>
         public static void reset()
         {
-            fallbackmaterial = "";
             scenemtlfilename = "";
             ObjWriter.rgbMaterials = new Dictionary<string, string>();
-            HashSet<string> materialist1 = new HashSet<string>();
         }
         static StringBuilder mtlTextBuilder;
         static System.IO.FileStream mtlstream;
@@ -51,12 +48,9 @@ namespace JSONExporter
         /// </summary>
         public static void finishMaterials()
         {
-            string text = "";
-            text += mtlTextBuilder.ToString();
-
             try
             {
-                mtlwriter.Write(text);
+                mtlwriter.Write(mtlTextBuilder.ToString());
                 mtlwriter.Flush();
             }
             finally
@@ -71,8 +65,6 @@ namespace JSONExporter
         /// </summary>
         public static void Convert(Component2 swComp, string filename)
         {
-            string scenemtlfilepath = fallbackmaterial;
-
             StringBuilder textbuilder = new StringBuilder();
 
             Body2 swBody;
@@ -84,13 +76,9 @@ namespace JSONExporter
             FileStream objstream;
             StreamWriter objwriter;
             var text = "";
-            var cwd = Path.GetDirectoryName(filename);
 
             solidBodies = (object[])swComp.GetBodies3((int)swBodyType_e.swSolidBody, out bodiesInfo);
             sheetBodies = (object[])swComp.GetBodies3((int)swBodyType_e.swSheetBody, out bodiesInfo);
-
-            // This cast runs even when both body lists are null.
-            int[] vRetVal = (int[])bodiesInfo;
 
             if (solidBodies != null && sheetBodies == null) bodies = solidBodies;
             if (solidBodies == null && sheetBodies != null) bodies = sheetBodies;
@@ -231,7 +219,7 @@ namespace JSONExporter
                                         // vertex and texture indices are equal. The normal index
                                         // uses its own offset because sheet bodies emit extra
                                         // normals.
-                                        pline += " " + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + normalsOffset + 1);
+                                        pline += " " + (finVertices[0] + verticesOffset + 1) + "/" + (finVertices[0] + verticesOffset + 1) + "/" + (finVertices[0] + normalsOffset + 1);
                                     }
 
                                     pline += "\n";
@@ -274,7 +262,7 @@ namespace JSONExporter
                                             // body's first normal. With 10 vertices and
                                             // normalsOffset 0, vertex 3 uses normal 14 instead of
                                             // 4.
-                                            pline += " " + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + verticesOffset + 1) + "/" + (int)(finVertices[0] + vTess.GetVertexCount() + normalsOffset + 1);
+                                            pline += " " + (finVertices[0] + verticesOffset + 1) + "/" + (finVertices[0] + verticesOffset + 1) + "/" + (finVertices[0] + vTess.GetVertexCount() + normalsOffset + 1);
                                         }
 
                                         pline += "\n";
@@ -311,9 +299,8 @@ namespace JSONExporter
                 objwriter.Write(text);
                 objwriter.Flush();
                 objstream.Close();
-                fallbackmaterial = scenemtlfilepath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 objstream.Close();
                 throw;
