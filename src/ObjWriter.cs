@@ -298,12 +298,10 @@ namespace JSONExporter
             {
                 objwriter.Write(text);
                 objwriter.Flush();
-                objstream.Close();
             }
-            catch (Exception)
+            finally
             {
                 objstream.Close();
-                throw;
             }
         }
 
